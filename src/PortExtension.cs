@@ -34,7 +34,7 @@ namespace filesize
     {
       // Blocks the calling thread until the receive handler runs; without it the method would
       // return default(T) before any result was posted.
-      var complete = new ManualResetEvent(false);
+      using var complete = new ManualResetEvent(false);
       T result = default(T);
 
       // http://msdn.microsoft.com/en-us/library/bb514363.aspx
